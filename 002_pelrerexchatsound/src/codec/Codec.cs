@@ -213,8 +213,8 @@ namespace pelrerex.chat.sound.codec
             // Returns null when nothing was decoded.
             if (size <= 0)
                 return null;
-            // The trimmed array length comes from the decoder's return value. Speex documents that
-            // value as a sample count, yet it is used here as a byte count.
+            // The decoder returns a sample count, so the trimmed length is that many samples in bytes.
+            size = size * BitsPerSample / 8;
             byte[] real_output = new byte[size];
             BlitzCopy(output, real_output, size);
             return real_output;

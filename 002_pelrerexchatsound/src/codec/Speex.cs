@@ -37,7 +37,7 @@ namespace pelrerex.chat.sound.codec
 
         // Decoder-specific calls
         [DllImport("libspeex.dll")]
-        private static extern void mspeex_decoder_init( IntPtr mspeex );
+        private static extern void mspeex_decoder_init( IntPtr mspeex, int enhancer_enabled );
         [DllImport("libspeex.dll")]
         private static extern void mspeex_decoder_unint( IntPtr mspeex );
         [DllImport("libspeex.dll")]
@@ -68,8 +68,7 @@ namespace pelrerex.chat.sound.codec
             m_denoise_level = denoise_level;
             m_agc_enabled = agc_enabled ? 1 : 0;
             m_agc_level = agc_level;
-            // The enhancer flag is stored but never passed to a native call in this class, so
-            // changing it has no effect on decoding here.
+            // The enhancer flag is passed to the decoder when it is initialized.
             m_enhancer_enabled = enhancer_enabled ? 1 : 0;
         }
 
@@ -209,7 +208,7 @@ namespace pelrerex.chat.sound.codec
             // handle.
             UninitializeCoders(); // Make sure anything we will be previously using is released.
             m_decoder_initialized = true;
-            mspeex_decoder_init( m_speex );
+            mspeex_decoder_init( m_speex, m_enhancer_enabled );
         }
 
         /// <summary>
