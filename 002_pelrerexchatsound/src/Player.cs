@@ -275,7 +275,14 @@ namespace pelrerex.chat.sound {
 			m_buffer_desc.CanGetCurrentPosition = true;
 			m_buffer_desc.ControlPositionNotify = true;
 			m_buffer_desc.BufferBytes = m_buffer_size;
+			m_buffer_desc.ControlEffects = true;
 			m_buffer = new SecondaryBuffer(m_buffer_desc, m_device);
+
+			// The parametric equalizer that Gain reads and writes.
+			EffectDescription[] effects = new EffectDescription[1];
+			effects[0].GuidEffectClass = DSoundHelper.StandardParamEqGuid;
+			m_buffer.SetEffects(effects);
+			m_eq = (ParamEqEffect)m_buffer.GetEffects(0);
 
 			m_write_position = 0;
 

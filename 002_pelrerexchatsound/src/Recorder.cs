@@ -707,9 +707,8 @@ namespace pelrerex.chat.sound
             if (current_read < 0)
                 current_read += m_buffer_size;
 
-            // The count passed is m_event_size, which is a byte count, although the element type
-            // here is short.
-            return (short[])m_capture_buffer.Read(current_read, typeof(short), LockFlag.None, m_event_size);
+            // The count is in samples: m_event_size bytes hold m_event_size / 2 shorts.
+            return (short[])m_capture_buffer.Read(current_read, typeof(short), LockFlag.None, m_event_size / 2);
         }
 
         private void SeekToBeginning()
