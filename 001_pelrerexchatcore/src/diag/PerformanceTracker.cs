@@ -153,11 +153,15 @@ namespace pelrerex.chat.core.diag
             {
                 TrackerOutput output = PerformanceTracker.m_default_output;
 
-                // Only Console output writes anything here; None and Log produce no report.
+                // Console writes the report to the console, Log to the log; None writes nothing.
+                string report = String.Format("[PT->{0}] took {1}ms ({2}ms accumulated)", m_name, m_watch.ElapsedMilliseconds, Interlocked.Read(ref m_tracker.m_elapsed_time));
                 switch (output)
                 {
                     case TrackerOutput.Console:
-                        Logger.LogTimeStamp(String.Format("[PT->{0}] took {1}ms ({2}ms accumulated)", m_name, m_watch.ElapsedMilliseconds, Interlocked.Read(ref m_tracker.m_elapsed_time)));              
+                        Console.WriteLine(report);
+                        break;
+                    case TrackerOutput.Log:
+                        Logger.LogTimeStamp(report);
                         break;
                 }
             }

@@ -145,8 +145,14 @@ namespace pelrerex.chat.core.util
             if (m_auto_close) _Close();
         }
 
+        /// <summary>
+        /// Writes the exception to the log in debug builds only.
+        /// </summary>
         public static void DebugException(Exception exception)
         {
+#if DEBUG
+            ReleaseException(exception);
+#endif
         }
 
         #endregion
