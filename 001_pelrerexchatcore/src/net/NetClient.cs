@@ -358,11 +358,13 @@ namespace pelrerex.chat.core.net {
     }
 
     private void ReadSocketCallback( IAsyncResult ar ) {
+      // AsyncState is the socket the receive was posted on. A receive left over from a closed
+      // connection fails on that socket and must not close the connection that replaced it.
+      Socket client = (Socket)ar.AsyncState;
       try {
-        // AsyncState records which buffer this receive was filling: true for the header, false for
-        // the payload.
-        bool readingHeader = ( bool )ar.AsyncState;
-        int read = m_client.EndReceive( ar );
+        // Header bytes are awaited while no command is in progress, payload bytes otherwise.
+        bool readingHeader = m_incoming_command_id == Command.CommandID.NULL;
+        int read = client.EndReceive( ar );
 
         if( read <= 0 )
           throw new Exception( "Connection closed." );
@@ -373,7 +375,7 @@ namespace pelrerex.chat.core.net {
           if( m_receive_header.Position < HeaderSize ) { // Insufficient data
             m_client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
                                   (int)(HeaderSize - m_receive_header.Position), SocketFlags.None,
-                                  ReadSocketCallback, true );
+                                  ReadSocketCallback, m_client );
             return; // No need to ReadSocket, its done by continuing the async ReceiveHeader
           }
           else { // Enough data for header
@@ -414,7 +416,7 @@ namespace pelrerex.chat.core.net {
         ReadSocket();
       } catch( Exception ex ) {
         Logger.DebugException( ex );
-        Close();
+        if( client == m_client ) Close();
       }
     }
 
@@ -431,7 +433,7 @@ namespace pelrerex.chat.core.net {
             if( !m_client.Poll( 0, SelectMode.SelectRead ) ) {
               m_client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
                                     (int)( HeaderSize - m_receive_header.Position ), SocketFlags.None,
-                                    ReadSocketCallback, true );
+                                    ReadSocketCallback, m_client );
               return; // ReadSocket is restarted through the ReadCallback
             }
             else {
@@ -443,7 +445,7 @@ namespace pelrerex.chat.core.net {
               if( m_receive_header.Position < HeaderSize ) { // Insufficient data
                 m_client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
                                       (int)( HeaderSize - m_receive_header.Position ), SocketFlags.None,
-                                      ReadSocketCallback, true );
+                                      ReadSocketCallback, m_client );
                 return;
               }
               else {
@@ -486,7 +488,7 @@ namespace pelrerex.chat.core.net {
 
             if( !m_client.Poll( 0, SelectMode.SelectRead ) ) {
               m_client.BeginReceive( m_receive_buffer.GetBuffer(), (int)m_receive_buffer.Position, remain,
-                                    SocketFlags.None, ReadSocketCallback, false );
+                                    SocketFlags.None, ReadSocketCallback, m_client );
               return; // ReadSocket is restarted by the ReadCallback
             }
             else {
