@@ -70,7 +70,9 @@ namespace pelrerex.chat.core.util
         {
             try
             {
-                return File.ReadAllText(m_full_path);
+                // Shares writing, since the log itself may hold the file open.
+                using (StreamReader reader = new StreamReader(new FileStream(m_full_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd();
             }
             catch
             {
@@ -154,7 +156,7 @@ namespace pelrerex.chat.core.util
 
                 try
                 {
-                    m_file = new FileStream(m_full_path, FileMode.Append, FileAccess.Write);
+                    m_file = new FileStream(m_full_path, FileMode.Append, FileAccess.Write, FileShare.Read);
                 }
                 catch
                 {

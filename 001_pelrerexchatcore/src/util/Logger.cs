@@ -46,7 +46,9 @@ namespace pelrerex.chat.core.util
         {
             try
             {
-                return File.ReadAllText(FullPath);
+                // Shares writing, since the log itself may hold the file open.
+                using (StreamReader reader = new StreamReader(new FileStream(FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd();
             }
             catch
             {
@@ -209,7 +211,7 @@ namespace pelrerex.chat.core.util
 
                 try
                 {
-                    m_file = new FileStream(FullPath, FileMode.Append, FileAccess.Write);
+                    m_file = new FileStream(FullPath, FileMode.Append, FileAccess.Write, FileShare.Read);
                 }
                 catch
                 {
