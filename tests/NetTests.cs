@@ -46,7 +46,7 @@ namespace pelrerex.chat.tests
 
     public class NetTests
     {
-        public static void WaitFor(Func<bool> condition, int milliseconds = 10000, [CallerLineNumber] int line = 0)
+        internal static void WaitFor(Func<bool> condition, int milliseconds = 10000, [CallerLineNumber] int line = 0)
         {
             for (int waited = 0; !condition(); waited += 20)
             {
