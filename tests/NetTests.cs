@@ -93,6 +93,8 @@ namespace pelrerex.chat.tests
 
                 client.Close();
                 Assert.False(client.IsConnected);
+                // Under Mono, reopening the instant a socket closes can still lose the new connection.
+                Thread.Sleep(100);
                 client.Open("127.0.0.1", port);
                 WaitFor(() => client.IsConnected);
                 client.Send(Text(ReplyResult.RESULT.SUCCESS, "again"));

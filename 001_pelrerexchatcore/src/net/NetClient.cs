@@ -373,9 +373,9 @@ namespace pelrerex.chat.core.net {
           m_receive_header.Position += read;
 
           if( m_receive_header.Position < HeaderSize ) { // Insufficient data
-            m_client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
+            client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
                                   (int)(HeaderSize - m_receive_header.Position), SocketFlags.None,
-                                  ReadSocketCallback, m_client );
+                                  ReadSocketCallback, client );
             return; // No need to ReadSocket, its done by continuing the async ReceiveHeader
           }
           else { // Enough data for header
@@ -425,27 +425,30 @@ namespace pelrerex.chat.core.net {
     /// none is pending. There is at most one outstanding receive at a time.
     /// </summary>
     private void ReadSocket() {
+      // Reads only from the socket current at the start, so a loop still running for a closed
+      // connection fails on that socket instead of reading from or closing the one that replaced it.
+      Socket client = m_client;
       try {
         while( true ) { // Just supports data available directly.
           // NULL means no payload is pending, so the next bytes belong to a header.
           if( m_incoming_command_id == Command.CommandID.NULL ) {
             // Get next command header off the socket to determine type
-            if( !m_client.Poll( 0, SelectMode.SelectRead ) ) {
-              m_client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
+            if( !client.Poll( 0, SelectMode.SelectRead ) ) {
+              client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
                                     (int)( HeaderSize - m_receive_header.Position ), SocketFlags.None,
-                                    ReadSocketCallback, m_client );
+                                    ReadSocketCallback, client );
               return; // ReadSocket is restarted through the ReadCallback
             }
             else {
               // There is sufficient data available
-              int read = m_client.Receive( m_receive_header.GetBuffer(), 
+              int read = client.Receive( m_receive_header.GetBuffer(), 
                                           (int)( HeaderSize - m_receive_header.Position ), SocketFlags.None );
               m_receive_header.Position += read;
 
               if( m_receive_header.Position < HeaderSize ) { // Insufficient data
-                m_client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
+                client.BeginReceive( m_receive_header.GetBuffer(), (int)m_receive_header.Position,
                                       (int)( HeaderSize - m_receive_header.Position ), SocketFlags.None,
-                                      ReadSocketCallback, m_client );
+                                      ReadSocketCallback, client );
                 return;
               }
               else {
@@ -486,13 +489,13 @@ namespace pelrerex.chat.core.net {
           else {
             int remain = (int)m_receive_buffer.Length - (int)m_receive_buffer.Position;
 
-            if( !m_client.Poll( 0, SelectMode.SelectRead ) ) {
-              m_client.BeginReceive( m_receive_buffer.GetBuffer(), (int)m_receive_buffer.Position, remain,
-                                    SocketFlags.None, ReadSocketCallback, m_client );
+            if( !client.Poll( 0, SelectMode.SelectRead ) ) {
+              client.BeginReceive( m_receive_buffer.GetBuffer(), (int)m_receive_buffer.Position, remain,
+                                    SocketFlags.None, ReadSocketCallback, client );
               return; // ReadSocket is restarted by the ReadCallback
             }
             else {
-              int read = m_client.Receive( m_receive_buffer.GetBuffer(), (int)m_receive_buffer.Position, remain, SocketFlags.None );
+              int read = client.Receive( m_receive_buffer.GetBuffer(), (int)m_receive_buffer.Position, remain, SocketFlags.None );
               m_receive_buffer.Position = m_receive_buffer.Position + read;
               // No need for a ReadSocket, continue looping and check receive_data Length
               // to decide whether or not to process it and fetch the next comand header.
@@ -501,7 +504,7 @@ namespace pelrerex.chat.core.net {
         }
       } catch( Exception ex ) {
         Logger.DebugException( ex );
-        Close();
+        if( client == m_client ) Close();
       }
     }
 
