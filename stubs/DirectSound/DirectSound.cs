@@ -15,8 +15,8 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Microsoft.DirectX.DirectSound {
   public enum WaveFormatTag : short { Pcm = 1 }
-  public enum CooperativeLevel { Normal = 1, Priority = 2, WritePrimary = 3 }
-  public enum LockFlag { None = 0, FromWriteCursor = 1, EntireBuffer = 2 }
+  public enum CooperativeLevel { Normal = 1 }
+  public enum LockFlag { None = 0 }
   public enum BufferPlayFlags { Default = 0, Looping = 1 }
 
   public struct WaveFormat {
@@ -72,10 +72,9 @@ namespace Microsoft.DirectX.DirectSound {
     public void Dispose() { Disposed = true; }
   }
 
-  public class Capture : IDisposable {
+  public class Capture {
     public Capture() {}
     public Capture( Guid device ) {}
-    public void Dispose() {}
   }
 
   public class BufferDescription : IDisposable {
