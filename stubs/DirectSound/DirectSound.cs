@@ -110,7 +110,6 @@ namespace Microsoft.DirectX.DirectSound {
     public void Stop() {
       Thread thread;
       lock( m_lock ) {
-        m_running = false;
         thread = m_thread;
         m_thread = null;
       }
@@ -119,8 +118,7 @@ namespace Microsoft.DirectX.DirectSound {
 
     protected void Run( bool looping ) {
       lock( m_lock ) {
-        if( m_running ) return;
-        m_running = true;
+        if( m_thread != null ) return;
         m_looping = looping;
         m_thread = new Thread( CursorThread ) { IsBackground = true };
         m_thread.Start( m_thread );
@@ -128,7 +126,7 @@ namespace Microsoft.DirectX.DirectSound {
     }
 
     protected int Cursor { get { lock( m_lock ) return m_position; } set { lock( m_lock ) m_position = value % m_data.Length; } }
-    protected bool Running { get { lock( m_lock ) return m_running; } }
+    protected bool Running { get { lock( m_lock ) return m_thread != null; } }
 
     /// <summary>Called as the cursor passes data[offset, offset + count).</summary>
     protected abstract void OnPassed( int offset, int count );
@@ -164,7 +162,6 @@ namespace Microsoft.DirectX.DirectSound {
             count -= run;
             m_position = ( m_position + run ) % m_data.Length;
             if( m_position == 0 && !m_looping ) {
-              m_running = false;
               m_thread = null;
               return;
             }
@@ -178,7 +175,7 @@ namespace Microsoft.DirectX.DirectSound {
     protected readonly WaveFormat m_format;
     List<KeyValuePair<int, EventWaitHandle>> m_notifications = new List<KeyValuePair<int, EventWaitHandle>>();
     Thread m_thread;
-    bool m_running, m_looping;
+    bool m_looping;
     int m_position;
   }
 
