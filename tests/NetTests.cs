@@ -107,6 +107,8 @@ namespace pelrerex.chat.tests
                 foreach (Peer peer in accepted) peer.Dispose();
                 listener.Dispose();
             }
+            // Disposing the listener frees its port.
+            new NetListener(IPAddress.Loopback, port).Dispose();
         }
 
         [Fact]

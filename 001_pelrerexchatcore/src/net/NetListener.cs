@@ -68,12 +68,12 @@ namespace pelrerex.chat.core.net
             try
             {
                 Shutdown(SocketShutdown.Both);
-                Close();
             }
             catch (Exception)
             {
 
             }
+            Close();
         }
     }
 }
