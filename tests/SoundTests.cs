@@ -313,6 +313,7 @@ namespace pelrerex.chat.tests
             WaveFormat format = new WaveFormat { SamplesPerSecond = 8000, BitsPerSample = 16 };
             Assert.Equal(320, SoundUtility.GetFormatBytesFromMilliseconds(format, 20));
             Assert.Equal(40, SoundUtility.GetFormatMillisecondsFromBytes(format, 640));
+            Assert.Equal(1001, SoundUtility.GetFormatMillisecondsFromBytes(format, 16016));
             Assert.Equal(160, SoundUtility.GetFormatSamplesFromMilliseconds(format, 20));
             Assert.Equal(20, SoundUtility.GetFormatMillisecondsFromSamples(format, 160));
             Assert.True(SoundUtility.IsDirectSoundAvailable());

@@ -23,9 +23,8 @@ namespace pelrerex.chat.sound {
 		{
 			double bytes_per_second =
 				((double)format.SamplesPerSecond) * ((double)(format.BitsPerSample / 8));
-			double seconds =
-				((double)bytes) / bytes_per_second;
-			int milliseconds = (int)(seconds * 1000.0);
+			int milliseconds =
+				(int)(((double)bytes) * 1000.0 / bytes_per_second);
 			return(milliseconds);
 		}
 
