@@ -127,7 +127,7 @@ namespace pelrerex.chat.tests
                 // It stops once less than 10 ms (160 bytes) is left.
                 AssertPlayed(tail, tail.Length - 160);
 
-                player.Write(tail);
+                Assert.Equal(tail.Length, player.Write(tail));
                 player.Start();
                 player.DisposeUponStop();
                 NetTests.WaitFor(() => !player.IsInitialized);

@@ -107,13 +107,9 @@ namespace Microsoft.DirectX.DirectSound {
       Disposed = true;
     }
 
+    /// <summary>Returns at once; the cursor thread sees it is no longer current and ends.</summary>
     public void Stop() {
-      Thread thread;
-      lock( m_lock ) {
-        thread = m_thread;
-        m_thread = null;
-      }
-      if( thread != null && thread != Thread.CurrentThread ) thread.Join();
+      lock( m_lock ) m_thread = null;
     }
 
     protected void Run( bool looping ) {
