@@ -62,7 +62,17 @@ namespace pelrerex.chat.tests
             return Math.Sqrt(sum / ((to - from) / 2));
         }
 
-        byte[] Played() { return File.Exists(m_played) ? File.ReadAllBytes(m_played) : new byte[0]; }
+        byte[] Played()
+        {
+            if (!File.Exists(m_played)) return new byte[0];
+            // The stand-in may be appending while the test reads.
+            using (FileStream s = new FileStream(m_played, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                MemoryStream copy = new MemoryStream();
+                s.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
 
         /// <summary>The audio played in order, at least minimum bytes of it, then only silence.</summary>
         void AssertPlayed(byte[] audio, int minimum)

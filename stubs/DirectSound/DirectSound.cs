@@ -204,7 +204,7 @@ namespace Microsoft.DirectX.DirectSound {
     protected override void OnPassed( int offset, int count ) {
       string file = Environment.GetEnvironmentVariable( "DIRECTSOUND_PLAYBACK_FILE" );
       if( string.IsNullOrEmpty( file ) ) return;
-      using( FileStream s = new FileStream( file, FileMode.Append, FileAccess.Write ) ) s.Write( m_data, offset, count );
+      using( FileStream s = new FileStream( file, FileMode.Append, FileAccess.Write, FileShare.Read ) ) s.Write( m_data, offset, count );
     }
 
     readonly bool m_effects_allowed;
