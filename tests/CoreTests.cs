@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -83,14 +84,13 @@ namespace pelrerex.chat.tests
         {
             Logger.Log("entry {0}", 1);
             Logger.LogTimeStamp("stamped {0}", 2);
-            Logger.ReleaseException(new InvalidOperationException("released failure"));
+            Logger.ReleaseException(new InvalidOperationException("released {failure}"));
             Logger.DebugException(new InvalidOperationException("debug failure"));
-            Logger.LogFlush();
             string log = Logger.GetLogSnapshot();
             Assert.Contains(": START]", log);
             Assert.Contains("entry 1", log);
             Assert.Contains(": stamped 2]", log);
-            Assert.Contains("released failure", log);
+            Assert.Contains("released {failure}", log);
             Assert.Contains("debug failure", log);
 
             Logger.IsAutoCloseEnabled = true;
@@ -162,6 +162,10 @@ namespace pelrerex.chat.tests
             copy.FileState = CompressionFile.CompressionState.Uncompressed;
             copy.SaveFile(path + ".out");
             Assert.Equal(data, File.ReadAllBytes(path + ".out"));
+            // Data of unknown state that is declared uncompressed stays as it is.
+            copy.LoadData(data, CompressionFile.CompressionState.Unknown);
+            copy.FileState = CompressionFile.CompressionState.Uncompressed;
+            Assert.Equal(data, copy.FileData);
 
             Assert.Null(new CompressionFile(Path.Combine(dir, "missing"), CompressionFile.CompressionState.Uncompressed).FileData);
             Assert.Throws<Exception>(() => copy.LoadFile(Path.Combine(dir, "missing"), CompressionFile.CompressionState.Uncompressed));
@@ -321,6 +325,8 @@ namespace pelrerex.chat.tests
             DelayedInvokationThread invoker = DelayedInvokationThread.Instance;
             try
             {
+                // Its thread must not keep the process alive once the program's own threads end.
+                Assert.True(((Thread)typeof(DelayedInvokationThread).GetField("m_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(invoker)).IsBackground);
                 invoker.DelayBetweenInvokationsInMilliseconds = 20;
                 int calls = 0, thread = 0;
                 Action<int> call = n => { calls += n; thread = Thread.CurrentThread.ManagedThreadId; };

@@ -27,7 +27,7 @@ namespace pelrerex.chat.tests
     public class Peer : NetClient
     {
         public readonly List<Tuple<Command.CommandID, ReplyResult>> Received = new List<Tuple<Command.CommandID, ReplyResult>>();
-        public readonly ManualResetEvent Failed = new ManualResetEvent(false);
+        public readonly ManualResetEvent Failed = new ManualResetEvent(false), Closed = new ManualResetEvent(false);
 
         public Peer() { OnReceiveHandler = Handle; }
         public Peer(Socket socket) : base(socket) { OnReceiveHandler = Handle; StartReceiver(); }
@@ -42,6 +42,7 @@ namespace pelrerex.chat.tests
         }
 
         protected override void OnConnectionFailed(Exception ex) { Failed.Set(); }
+        protected override void OnConnectionClosed() { Closed.Set(); }
     }
 
     public class NetTests
@@ -143,6 +144,53 @@ namespace pelrerex.chat.tests
             Logger.LogFlush();
             Assert.Contains("RELEASE SOCKET EXCEPTION CODE ConnectionRefused", Logger.GetLogSnapshot());
             client.Dispose();
+        }
+
+        [Fact]
+        public void AConnectionCutInsideAFrameClosesAndTheNextOneReadsFromItsStart()
+        {
+            Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            server.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            server.Listen(4);
+            int port = ((IPEndPoint)server.LocalEndPoint).Port;
+            byte[] frame = NetClient.Prepare(Text(ReplyResult.RESULT.SUCCESS, "whole")).ToArray();
+            Socket accepted = null;
+            Peer client = new Peer();
+            try
+            {
+                // The header and part of the payload arrive, then the sender closes.
+                Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                sender.Connect(IPAddress.Loopback, port);
+                accepted = server.Accept();
+                sender.Send(frame, 7, SocketFlags.None);
+                sender.Close();
+                Thread.Sleep(200);
+                Peer reader = null;
+                Thread receiving = new Thread(() => reader = new Peer(accepted)) { IsBackground = true };
+                receiving.Start();
+                Assert.True(receiving.Join(10000));
+                Assert.True(reader.Closed.WaitOne(10000));
+
+                // Half a header arrives, the connection drops, and the client reconnects.
+                client.Open("127.0.0.1", port);
+                using (Socket first = server.Accept())
+                    first.Send(frame, 2, SocketFlags.None);
+                Assert.True(client.Closed.WaitOne(10000));
+                Thread.Sleep(100);
+                client.Open("127.0.0.1", port);
+                using (Socket second = server.Accept())
+                {
+                    second.Send(frame);
+                    WaitFor(() => client.Received.Count == 1);
+                }
+                Assert.Equal("whole", client.Received[0].Item2.Message);
+            }
+            finally
+            {
+                client.Dispose();
+                if (accepted != null) accepted.Close();
+                server.Close();
+            }
         }
     }
 }

@@ -150,8 +150,8 @@ namespace pelrerex.chat.core.config {
     public void SetValue( string group_name, string value_name, string default_value, string new_value ) {
       XmlNode group = m_xml.DocumentElement[group_name];
       if( group == null ) {
-        // The group is created before the default check. An element created here stays empty in
-        // the document when the value turns out to equal its default.
+        // The group is created before the default check, and removed again below when it is left
+        // empty.
         group = m_xml.CreateElement( group_name );
         m_xml.DocumentElement.AppendChild( group );
       }
@@ -159,9 +159,9 @@ namespace pelrerex.chat.core.config {
       if( default_value == new_value ) {  // Not save to file if value==default_value
         if( value != null ) {
           group.RemoveChild( value );
-          // A group is removed once its last value goes, so no empty group is left behind.
-          if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         }
+        // A group is removed once it holds no value, so no empty group is left behind.
+        if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         return;
       }
       if( value == null ) {
@@ -183,8 +183,8 @@ namespace pelrerex.chat.core.config {
       if( default_value == new_value ) {  // Not save to file if value==default_value
         if( value != null ) {
           group.RemoveChild( value );
-          if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         }
+        if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         return;
       }
       if( value == null ) {
@@ -204,8 +204,8 @@ namespace pelrerex.chat.core.config {
       if( default_value == new_value ) { // Not save to file if value==default_value
         if( value != null ) {
           group.RemoveChild( value );
-          if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         }
+        if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         return;
       }
       if( value == null ) {
@@ -225,8 +225,8 @@ namespace pelrerex.chat.core.config {
       if( default_value == new_value ) { // Not save to file if value==default_value
         if( value != null ) {
           group.RemoveChild( value );
-          if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         }
+        if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         return;
       }
       if( value == null ) {
@@ -246,8 +246,8 @@ namespace pelrerex.chat.core.config {
       if( default_value == new_value ) { // Not save to file if value==default_value
         if( value != null ) {
           group.RemoveChild( value );
-          if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         }
+        if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         return;
       }
       if( value == null ) {
@@ -270,8 +270,8 @@ namespace pelrerex.chat.core.config {
       if( new_value.Count == 0 ) {
         if( value != null ) {
           group.RemoveChild( value );
-          if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         }
+        if( group.ChildNodes.Count == 0 ) m_xml.DocumentElement.RemoveChild( group );
         return;
       }
       if( value == null ) {

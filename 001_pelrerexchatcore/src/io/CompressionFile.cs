@@ -56,8 +56,8 @@ namespace pelrerex.chat.core.io
 
             set
             {        
-                // Changing state converts the data only from the current state. Setting Unknown
-                // from Uncompressed would still compress the data.
+                // Compressed data is uncompressed on any change. Other data is compressed only when
+                // Compressed is asked for; between Unknown and Uncompressed only the label changes.
                 if (value == m_state)
                 {
                     return;
@@ -74,7 +74,7 @@ namespace pelrerex.chat.core.io
                         m_file_data = UncompressData(tmp);
                         m_file_size = m_file_data.Length;
                     }
-                    else
+                    else if (value == CompressionState.Compressed)
                     {
                         byte[] tmp = m_file_data;
                         m_file_data = CompressData(tmp);

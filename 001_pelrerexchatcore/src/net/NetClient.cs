@@ -61,7 +61,7 @@ namespace pelrerex.chat.core.net {
       lock( m_state_lock ) {
         if( m_disposed ) return;
         m_disposed = true;
-        // After this, Close still replaces the socket, because it checks only m_connected.
+        // A Close that follows, from a failing callback, installs no new socket.
         m_client.Close();
       }
     }
@@ -235,9 +235,11 @@ namespace pelrerex.chat.core.net {
         }
 
         // The new socket is unconnected. Sends and receives already queued against the old socket
-        // fail on their own objects.
-        m_client = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
-        InitClient( m_client );
+        // fail on their own objects. A disposed client gets none.
+        if( !m_disposed ) {
+          m_client = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
+          InitClient( m_client );
+        }
       }
 
       // Called outside the lock so that subclasses can call back into the client without
@@ -322,11 +324,13 @@ namespace pelrerex.chat.core.net {
         m_client.NoDelay = true;
 
         // Anything queued or half-sent for an earlier connection is dropped, so a new session
-        // starts with a clean sender.
+        // starts with a clean sender, and a frame half-read from it is dropped too.
         lock( m_sender_sync ) {
           m_sender_busy = false;
           m_sender_queue.Clear();
         }
+        m_incoming_command_id = Command.CommandID.NULL;
+        m_receive_header.Position = 0;
 
         m_connected = true;
 
@@ -496,6 +500,9 @@ namespace pelrerex.chat.core.net {
             }
             else {
               int read = client.Receive( m_receive_buffer.GetBuffer(), (int)m_receive_buffer.Position, remain, SocketFlags.None );
+              // Readable with nothing to read means the peer has closed.
+              if( read <= 0 )
+                throw new Exception( "Connection closed." );
               m_receive_buffer.Position = m_receive_buffer.Position + read;
               // No need for a ReadSocket, continue looping and check receive_data Length
               // to decide whether or not to process it and fetch the next comand header.

@@ -17,7 +17,7 @@ namespace pelrerex.chat.core.ui
     {
         /// <summary>
         /// Built and started when the class is first used, so merely touching the class starts a
-        /// foreground thread.
+        /// background thread, which does not keep the process alive.
         /// </summary>
         public static DelayedInvokationThread Instance = new DelayedInvokationThread();
 
@@ -31,6 +31,7 @@ namespace pelrerex.chat.core.ui
         {
             m_thread_start = new ThreadStart(EntryPoint);
             m_thread = new Thread(m_thread_start);
+            m_thread.IsBackground = true;
             m_thread.Start();
         }
 

@@ -44,6 +44,8 @@ namespace pelrerex.chat.core.util
         /// </summary>
         public static string GetLogSnapshot()
         {
+            // Entries still buffered by an open log file are written out first.
+            LogFlush();
             try
             {
                 // Shares writing, since the log itself may hold the file open.
@@ -70,16 +72,20 @@ namespace pelrerex.chat.core.util
         }
 
         /// <summary>
-        /// Formats into memory first, so the file lock is held only for the byte copy.
+        /// Formats into memory first, so the file lock is held only to open the file, copy the
+        /// bytes and, with auto-close, close it again.
         /// </summary>
         public static void Log(string str, params Object[] args)
         {
             MemoryStream ms = new MemoryStream();
             StreamWriter sw = new StreamWriter(ms);
             _Log(sw, str, args);
-            _Open();
-            _Write(sw, ms);
-            if (m_auto_close) _Close();
+            lock (m_lock)
+            {
+                _Open();
+                _Write(sw, ms);
+                if (m_auto_close) _Close();
+            }
         }
 
         public static void LogTimeStamp(string str, params Object[] args)
@@ -87,9 +93,12 @@ namespace pelrerex.chat.core.util
             MemoryStream ms = new MemoryStream();
             StreamWriter sw = new StreamWriter(ms);
             _LogTimeStamp(sw, str, args);
-            _Open();
-            _Write(sw, ms);
-            if (m_auto_close) _Close();
+            lock (m_lock)
+            {
+                _Open();
+                _Write(sw, ms);
+                if (m_auto_close) _Close();
+            }
         }
 
         public static void LogFlush()
@@ -123,7 +132,8 @@ namespace pelrerex.chat.core.util
             if (exception.Message != null)
             {
                 _Log(sw, "*** Message");
-                _Log(sw, "  " + exception.Message);
+                // Passed as an argument, so braces in the message are not read as a format.
+                _Log(sw, "  {0}", exception.Message);
             }
             if (exception.Source != null)
             {
@@ -142,9 +152,12 @@ namespace pelrerex.chat.core.util
                     _Log(sw, "*** INNER: " + inner.StackTrace);
                 }
             }
-            _Open();
-            _Write(sw, ms);
-            if (m_auto_close) _Close();
+            lock (m_lock)
+            {
+                _Open();
+                _Write(sw, ms);
+                if (m_auto_close) _Close();
+            }
         }
 
         /// <summary>
