@@ -86,14 +86,18 @@ namespace pelrerex.chat.tests
         class StreamingPlayer : Player
         {
             public byte[] Source;
-            public int Fed, Notifications;
+            public int Fed, Notifications, Finished, Delay;
+            public ManualResetEvent Notified = new ManualResetEvent(false);
 
             protected override void OnNotificationEvent(int space_left_in_bytes)
             {
                 Notifications++;
+                Notified.Set();
+                Thread.Sleep(Delay);
                 byte[] chunk = new byte[Math.Min(space_left_in_bytes, Source.Length - Fed)];
                 Array.Copy(Source, Fed, chunk, 0, chunk.Length);
                 Fed += Write(chunk);
+                Finished++;
             }
         }
 
@@ -146,6 +150,18 @@ namespace pelrerex.chat.tests
             {
                 player.Dispose();
             }
+        }
+
+        [Fact]
+        public void PlayerDisposedDuringANotificationLetsItFinish()
+        {
+            StreamingPlayer player = new StreamingPlayer { Source = Pattern(24000), Delay = 300 };
+            player.Initialize(new Control());
+            player.Fed = player.Write(player.Source.Take(8000).ToArray());
+            player.Start();
+            Assert.True(player.Notified.WaitOne(10000));
+            player.Dispose();
+            Assert.Equal(player.Notifications, player.Finished);
         }
 
         [Fact]
@@ -204,16 +220,37 @@ namespace pelrerex.chat.tests
                 recorder.Dispose();
             }
             Assert.Equal(2, stops);
+
+            // A Stop right after a Start, or a Start over a running session, leaves no worker behind.
+            recorder = new Recorder();
+            int late = 0;
+            for (int i = 0; i < 20; i++)
+            {
+                recorder.Start(false);
+                recorder.Start(false);
+                recorder.Stop();
+            }
+            recorder.OnDataAvailable += (s, e) => late++;
+            Thread.Sleep(2500);
+            recorder.Dispose();
+            Assert.Equal(0, late);
         }
 
         [Fact]
         public void RecorderVoiceActivationStartsOnLoudInputAndStopsAfterTheTimeout()
         {
             byte[] silence = new byte[4800], loud = Speech(4000, 16000), tail = new byte[48000];
-            File.WriteAllBytes(m_captured, silence.Concat(loud).Concat(tail).ToArray());
-            foreach (bool automatic in new[] { false, true })
+            // 8-bit PCM is unsigned, with silence at 128.
+            byte[] unsigned = loud.Where((b, i) => i % 2 == 1).Select(b => (byte)(b ^ 0x80)).ToArray();
+            foreach (var (bits, automatic) in new[] { (16, false), (16, true), (8, false) })
             {
+                if (bits == 8)
+                    File.WriteAllBytes(m_captured, Enumerable.Repeat((byte)128, 2400).Concat(unsigned).Concat(Enumerable.Repeat((byte)128, 24000)).ToArray());
+                else
+                    File.WriteAllBytes(m_captured, silence.Concat(loud).Concat(tail).ToArray());
                 Recorder recorder = new Recorder();
+                if (bits == 8)
+                    recorder.InputFormat = new WaveFormat { FormatTag = WaveFormatTag.Pcm, Channels = 1, SamplesPerSecond = 8000, BitsPerSample = 8, BlockAlign = 1, AverageBytesPerSecond = 8000 };
                 recorder.IsVoiceActivationEnabled = true;
                 recorder.IsVoiceActivationAutomatic = automatic;
                 // The automatic threshold replaces the full-scale default, which a manual one keeps.
@@ -274,6 +311,8 @@ namespace pelrerex.chat.tests
                 Assert.Equal(speech.Length, decoded.Length);
                 double ratio = Rms(decoded, 4000, 16000) / Rms(speech, 4000, 16000);
                 Assert.True(ratio > 0.5 && ratio < 2, "level ratio " + ratio);
+                // Disposing twice is allowed.
+                encoder.Dispose();
             }
 
             Codec codec = new Codec(8000, 1, 3, false);

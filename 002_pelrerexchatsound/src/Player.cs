@@ -316,12 +316,18 @@ namespace pelrerex.chat.sound {
 			m_exit_thread = true;
 
 			// m_exit_thread is set before Stop and before the event is signalled, so the woken
-			// notify thread sees it and returns instead of calling back into the buffer.
+			// notify thread sees it and returns instead of calling back into the buffer. It is
+			// waited for, unless this is that thread, so it has returned before anything below is
+			// released and before Initialize can start another.
 			this.Stop();
 
 			if(m_notify_thread != null)
 			{
 				m_notify_event.Set();
+				if(m_notify_thread != Thread.CurrentThread)
+				{
+					m_notify_thread.Join();
+				}
 				m_notify_thread = null;
 			}
 

@@ -37,9 +37,15 @@ namespace pelrerex.chat.sound
         public void Dispose()
         {
             // The flag is set before Stop so that Stop skips OnRecordStop and the worker thread
-            // returns on its next wake-up.
+            // returns on its next wake-up. The capture objects, kept after Stop for GetAudio, go
+            // here.
             m_disposing = true;
             Stop();
+            if (m_capture_buffer != null)
+                m_capture_buffer.Dispose();
+            if (m_capture != null)
+                m_capture.Dispose();
+            m_event.Close();
         }
 
         #endregion
@@ -400,6 +406,12 @@ namespace pelrerex.chat.sound
                 m_ms_event_size -= m_ms_event_size % m_ms_align_size;
                 m_va_ms_prefetch -= m_va_ms_prefetch % m_ms_align_size;
 
+                // The previous session's capture objects are released before new ones are made.
+                if (m_capture_buffer != null)
+                    m_capture_buffer.Dispose();
+                if (m_capture != null)
+                    m_capture.Dispose();
+
                 // Initialize the capturing device
                 if (m_capture_id == Guid.Empty)
                     m_capture = new Capture();
@@ -463,8 +475,10 @@ namespace pelrerex.chat.sound
                 else
                     m_is_recording = false;
 
-                // Thread starts here
+                // Thread starts here. The loop is marked live before it starts, so a Stop that
+                // comes first still ends it.
                 m_thread = new Thread(m_start);
+                m_exit_thread = false;
                 // The worker polls capture positions, so it runs at the highest priority to avoid
                 // falling behind the circular buffer.
                 m_thread.Priority = ThreadPriority.Highest;
@@ -515,8 +529,8 @@ namespace pelrerex.chat.sound
 
             lock (m_critical_lock)
             {
-                // m_exit_thread is false only while a worker loop is running, so this block runs
-                // once for each Start; later calls do nothing.
+                // m_exit_thread is false only from a Start until its worker is stopped, so this
+                // block runs once for each Start; later calls do nothing.
                 if (m_exit_thread == false)
                 {
                     m_exit_thread = true;
@@ -534,8 +548,11 @@ namespace pelrerex.chat.sound
                 }
             }
 
-            // The event is raised outside the lock so that handlers calling back into the recorder
-            // cannot deadlock.
+            // The worker is waited for, and the event raised, outside the lock so that handlers
+            // calling back into the recorder cannot deadlock. A handler that stops the recorder
+            // from the worker does not wait for itself.
+            if (forced_stop && m_thread != Thread.CurrentThread)
+                m_thread.Join();
             if (forced_stop && !m_disposing && OnRecordStop != null)
                 OnRecordStop(this, new EventArgs());
         }
@@ -624,9 +641,8 @@ namespace pelrerex.chat.sound
 
         private void EntryPoint8bit()
         {
-            // Clearing the flag here marks the loop as live; Stop depends on this to know that
-            // there is a thread to stop.
-            m_exit_thread = false;
+            // Start has already cleared m_exit_thread, which Stop uses to know that there is a
+            // thread to stop.
             try
             {
                 while (m_exit_thread == false)
@@ -657,7 +673,6 @@ namespace pelrerex.chat.sound
 
         private void EntryPoint16bit()
         {
-            m_exit_thread = false;
             try
             {
                 while (m_exit_thread == false)
@@ -731,7 +746,9 @@ namespace pelrerex.chat.sound
                 where += m_buffer_size;
             else if (where + m_event_size > m_buffer_size)
                 where -= m_buffer_size;
-            m_read_position = where;
+            // Under the lock, so it cannot land inside a GetAudio's read and advance.
+            lock (m_critical_lock)
+                m_read_position = where;
         }
 
         private bool ProcessVoiceActivation8bit(sbyte[] audio)
@@ -744,9 +761,10 @@ namespace pelrerex.chat.sound
             // Compute the highest value in this frame
             foreach (sbyte s in audio)
             {
+                // 8-bit PCM is unsigned with silence at 128, so the byte is centred first.
                 // Max8bitSample is a double, so this division is floating point; -128 scales to
                 // about 1.008.
-                double value_abs = Math.Abs(s / Max8bitSample);
+                double value_abs = Math.Abs(((byte)s - 128) / Max8bitSample);
                 if (value_abs > highest)
                     highest = value_abs;
             }
@@ -864,7 +882,7 @@ namespace pelrerex.chat.sound
             double total = 0, value_abs;
             foreach (sbyte s in audio)
             {
-                value_abs = Math.Abs(s / Max8bitSample);
+                value_abs = Math.Abs(((byte)s - 128) / Max8bitSample);
                 total += value_abs;
             }
             // Same scheme as voice activation, but using the mean absolute level and halving after

@@ -51,7 +51,11 @@ public class SimplePlayer : IDisposable
 		}
 		catch
 		{
-			// A failed setup leaves every member null.
+			// A failed setup releases what it made and leaves every member null.
+			if (m_buffer != null)
+				m_buffer.Dispose();
+			if (m_device != null)
+				m_device.Dispose();
 			m_device      = null;
 			m_buffer_desc = null;
 			m_buffer      = null;

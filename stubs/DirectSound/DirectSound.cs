@@ -72,9 +72,10 @@ namespace Microsoft.DirectX.DirectSound {
     public void Dispose() { Disposed = true; }
   }
 
-  public class Capture {
+  public class Capture : IDisposable {
     public Capture() {}
     public Capture( Guid device ) {}
+    public void Dispose() {}
   }
 
   public class BufferDescription : IDisposable {

@@ -89,10 +89,14 @@ namespace pelrerex.chat.sound.codec
         /// </summary>
         public void Dispose()
         {
+            // A second Dispose finds the handle cleared and does nothing.
+            if ( m_speex == IntPtr.Zero )
+                return;
             // The coders are released before the shared handle, because their release calls still
             // pass that handle.
             UninitializeCoders();
             mspeex_uninit( m_speex );
+            m_speex = IntPtr.Zero;
         }
 
         #endregion 
