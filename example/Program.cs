@@ -70,8 +70,6 @@ namespace pelrerex.chat.example
             // 2. Record, encode and decode each chunk with Speex, then play the decoded audio.
             int recorded = 0, encoded = 0, played = 0;
             MemoryStream decoded = new MemoryStream();
-            object codecs = new object();
-            bool stopped = false;
             using (Speex encoder = new Speex(8000, 1, 8, false))
             using (Speex decoder = new Speex(8000, 1, 8, false))
             using (Recorder recorder = new Recorder())
@@ -79,26 +77,19 @@ namespace pelrerex.chat.example
                 encoder.InitializeEncoder();
                 decoder.InitializeDecoder();
                 recorder.IsVoiceActivationEnabled = false;
-                // The recorder's worker may still be in this handler after Stop, so the handler
-                // and the end of recording share a lock: the codecs are not used once stopped.
                 recorder.OnDataAvailable += (sender, e) =>
                 {
-                    lock (codecs)
-                    {
-                        if (stopped) return;
-                        byte[] audio = recorder.GetAudio();
-                        if (audio == null) return;
-                        byte[] speex = encoder.Encode(audio, audio.Length);
-                        byte[] pcm = decoder.Decode(speex, speex.Length);
-                        recorded += audio.Length;
-                        encoded += speex.Length;
-                        decoded.Write(pcm, 0, pcm.Length);
-                    }
+                    byte[] audio = recorder.GetAudio();
+                    if (audio == null) return;
+                    byte[] speex = encoder.Encode(audio, audio.Length);
+                    byte[] pcm = decoder.Decode(speex, speex.Length);
+                    recorded += audio.Length;
+                    encoded += speex.Length;
+                    decoded.Write(pcm, 0, pcm.Length);
                 };
                 recorder.Start(false);
                 Thread.Sleep(seconds * 1000);
                 recorder.Stop();
-                lock (codecs) stopped = true;
             }
 
             using (Form owner = new Form())
