@@ -367,13 +367,13 @@ namespace pelrerex.chat.core.net {
       Socket client = (Socket)ar.AsyncState;
       try {
         // Header bytes are awaited while no command is in progress, payload bytes otherwise.
-        bool readingHeader = m_incoming_command_id == Command.CommandID.NULL;
+        bool reading_header = m_incoming_command_id == Command.CommandID.NULL;
         int read = client.EndReceive( ar );
 
         if( read <= 0 )
           throw new Exception( "Connection closed." );
 
-        if( readingHeader ) {
+        if( reading_header ) {
           m_receive_header.Position += read;
 
           if( m_receive_header.Position < HeaderSize ) { // Insufficient data

@@ -21,7 +21,7 @@ namespace pelrerex.chat.core.ui
         /// </summary>
         public static DelayedInvokationThread Instance = new DelayedInvokationThread();
 
-        private LockingQueue<InvokationObject> m_invokation_object = new LockingQueue<InvokationObject>();
+        private LockingQueue<InvokationObject> m_invokation_queue = new LockingQueue<InvokationObject>();
         private ThreadStart m_thread_start;
         private Thread m_thread;
         private bool m_is_disposing = false;
@@ -50,17 +50,17 @@ namespace pelrerex.chat.core.ui
 
         public void Reset()
         {
-            m_invokation_object.Clear();
+            m_invokation_queue.Clear();
         }
 
         public void Queue(Control ctrl, Delegate call)
         {
-            m_invokation_object.Enqueue(new InvokationObject(ctrl, call, null));
+            m_invokation_queue.Enqueue(new InvokationObject(ctrl, call, null));
         }
 
         public void Queue(Control ctrl, Delegate call, object[] args)
         {
-            m_invokation_object.Enqueue(new InvokationObject(ctrl, call, args));
+            m_invokation_queue.Enqueue(new InvokationObject(ctrl, call, args));
         }
 
         /// <summary>
@@ -77,10 +77,10 @@ namespace pelrerex.chat.core.ui
                 {
                     Thread.Sleep(m_ms_delay_between_invokations);
 
-                    int n = m_invokation_object.Count;
+                    int n = m_invokation_queue.Count;
                     while (n-- > 0)
                     {
-                        InvokationObject obj = m_invokation_object.Dequeue();
+                        InvokationObject obj = m_invokation_queue.Dequeue();
                         if (obj == null)
                             break;
                         if (obj.InvokeArgs != null)

@@ -124,11 +124,11 @@ namespace pelrerex.chat.core.util
         {
             MemoryStream ms = new MemoryStream();
             StreamWriter sw = new StreamWriter(ms);
-            SocketException sw_test = exception as SocketException;
-            if (sw_test == null)
+            SocketException socket_exception = exception as SocketException;
+            if (socket_exception == null)
                 _LogTimeStamp(sw, "RELEASE EXCEPTION");
             else
-                _LogTimeStamp(sw, "RELEASE SOCKET EXCEPTION CODE " + sw_test.SocketErrorCode);
+                _LogTimeStamp(sw, "RELEASE SOCKET EXCEPTION CODE " + socket_exception.SocketErrorCode);
             if (exception.Message != null)
             {
                 _Log(sw, "*** Message");

@@ -12,16 +12,16 @@ namespace pelrerex.chat.core.web
 
         public UrlEncoder()
         {
-            m_safe_chars.Add('$', null);
-            m_safe_chars.Add('&', null);
-            m_safe_chars.Add('+', null);
-            m_safe_chars.Add(',', null);
-            m_safe_chars.Add('/', null);
-            m_safe_chars.Add(':', null);
-            m_safe_chars.Add(';', null);
-            m_safe_chars.Add('=', null);
-            m_safe_chars.Add('?', null);
-            m_safe_chars.Add('@', null);
+            m_reserved_chars.Add('$', null);
+            m_reserved_chars.Add('&', null);
+            m_reserved_chars.Add('+', null);
+            m_reserved_chars.Add(',', null);
+            m_reserved_chars.Add('/', null);
+            m_reserved_chars.Add(':', null);
+            m_reserved_chars.Add(';', null);
+            m_reserved_chars.Add('=', null);
+            m_reserved_chars.Add('?', null);
+            m_reserved_chars.Add('@', null);
 
             m_unsafe_chars.Add(' ', null);
             m_unsafe_chars.Add('"', null);
@@ -40,7 +40,7 @@ namespace pelrerex.chat.core.web
             m_unsafe_chars.Add('~', null);
         }
 
-        private Dictionary<char, object> m_safe_chars = new Dictionary<char, object>();
+        private Dictionary<char, object> m_reserved_chars = new Dictionary<char, object>();
 
         private Dictionary<char, object> m_unsafe_chars = new Dictionary<char, object>();
 
@@ -58,7 +58,7 @@ namespace pelrerex.chat.core.web
                     sb.Append(EncodeChar(c));
                     continue;
                 }
-                if (m_safe_chars.ContainsKey(c))
+                if (m_reserved_chars.ContainsKey(c))
                 {
                     sb.Append(EncodeChar(c));
                     continue;
@@ -94,7 +94,7 @@ namespace pelrerex.chat.core.web
                     sb.Append(EncodeChar(c));
                     continue;
                 }
-                if (m_safe_chars.ContainsKey(c))
+                if (m_reserved_chars.ContainsKey(c))
                 {
                     sb.Append(EncodeChar(c));
                     continue;

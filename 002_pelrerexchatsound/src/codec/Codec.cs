@@ -167,9 +167,9 @@ namespace pelrerex.chat.sound.codec
                 return null;
             // The result is copied into an array of exactly the encoded length, so its Length is
             // the encoded size.
-            byte[] real_size = new byte[bytes_encoded];
-            BlitzCopy(output, real_size, bytes_encoded);
-            return real_size;
+            byte[] real_output = new byte[bytes_encoded];
+            BlitzCopy(output, real_output, bytes_encoded);
+            return real_output;
         }
 
             /// <summary>
