@@ -70,14 +70,12 @@ namespace pelrerex.chat.core.io
                 {
                     if (m_state == CompressionState.Compressed)
                     {
-                        byte[] tmp = m_file_data;
-                        m_file_data = UncompressData(tmp);
+                        m_file_data = UncompressData(m_file_data);
                         m_file_size = m_file_data.Length;
                     }
                     else if (value == CompressionState.Compressed)
                     {
-                        byte[] tmp = m_file_data;
-                        m_file_data = CompressData(tmp);
+                        m_file_data = CompressData(m_file_data);
                         m_file_size = m_file_data.Length;
                     }
                 }

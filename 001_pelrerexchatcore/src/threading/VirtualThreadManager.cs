@@ -95,8 +95,7 @@ namespace pelrerex.chat.core.threading
                 return;
 
             m_thread_running = true;
-            ThreadStart ts = new ThreadStart(ThreadEntryPoint);
-            m_thread = new Thread(ts);
+            m_thread = new Thread(ThreadEntryPoint);
             m_thread.Start();
         }
 
