@@ -5,8 +5,8 @@ namespace pelrerex.chat.sound {
 	/// </summary>
 	public static class AudioAmplifier
 	{
-		public const float Min16bitSample = (float)((short)-32768);
-		public const float Max16bitSample = (float)((short)32767);
+		public const float Min16bitSample = short.MinValue;
+		public const float Max16bitSample = short.MaxValue;
 
 		public static void AmplifySigned16Bit(
 			byte[] bytes,
@@ -31,11 +31,11 @@ namespace pelrerex.chat.sound {
 
 				if(new_sample > Max16bitSample)
 				{
-					current_sample = 32767;
+					current_sample = short.MaxValue;
 				}
 				else if(new_sample < Min16bitSample)
 				{
-					current_sample = -32768;
+					current_sample = short.MinValue;
 				}
 				else
 				{
@@ -66,11 +66,11 @@ namespace pelrerex.chat.sound {
 
 				if(new_sample > Max16bitSample)
 				{
-					samples[i] = 32767;
+					samples[i] = short.MaxValue;
 				}
 				else if(new_sample < Min16bitSample)
 				{
-					samples[i] = -32768;
+					samples[i] = short.MinValue;
 				}
 				else
 				{

@@ -66,7 +66,7 @@ namespace pelrerex.chat.sound {
 		/// Overwritten in Initialize with three quarters of the buffer length. With the default
 		/// 1000 ms buffer that gives 750 ms.
 		/// </summary>
-		long m_elapsed_ms_overflow = (long)(750);
+		long m_elapsed_ms_overflow = 750;
 
 		bool m_exit_thread;
 
@@ -76,9 +76,9 @@ namespace pelrerex.chat.sound {
 
 		public Player()
 		{
-			m_format.BitsPerSample = (short)16;
-			m_format.BlockAlign = (short)2;
-			m_format.Channels = (short)1;
+			m_format.BitsPerSample = 16;
+			m_format.BlockAlign = 2;
+			m_format.Channels = 1;
 			m_format.FormatTag = WaveFormatTag.Pcm;
 			m_format.SamplesPerSecond = 8000;
 			// With the default 8000 Hz, 16-bit mono format this is 8000 * 16 / 8 = 16000 bytes per
@@ -141,7 +141,7 @@ namespace pelrerex.chat.sound {
 				// reads as 0, and any value at or above 0 reads as 1.
 				vol += Math.Abs(DirectSound.DSBVOLUME_MIN);
 
-				return(((float)vol) / ((float)Math.Abs(DirectSound.DSBVOLUME_MIN)));
+				return(((float)vol) / Math.Abs(DirectSound.DSBVOLUME_MIN));
 			}
 
 			set
@@ -164,7 +164,7 @@ namespace pelrerex.chat.sound {
 					float_vol = 1.0f;
 				}
 
-				int vol = (int)(((float)Math.Abs(DirectSound.DSBVOLUME_MIN)) * float_vol);
+				int vol = (int)(Math.Abs(DirectSound.DSBVOLUME_MIN) * float_vol);
 
 				vol -= Math.Abs(DirectSound.DSBVOLUME_MIN);
 
@@ -183,7 +183,7 @@ namespace pelrerex.chat.sound {
 
 				float gain = m_eq.AllParameters.Gain;
 
-				float abs_min_gain = (float)(Math.Abs(ParamEqEffect.GainMin));
+				float abs_min_gain = Math.Abs(ParamEqEffect.GainMin);
 				float max_plus_start = ParamEqEffect.GainMax + abs_min_gain;
 
 				float gain_plus_start = gain + abs_min_gain;
@@ -209,7 +209,7 @@ namespace pelrerex.chat.sound {
 					float_gain = 1.0f;
 				}
 
-				float abs_min_gain = (float)(Math.Abs(ParamEqEffect.GainMin));
+				float abs_min_gain = Math.Abs(ParamEqEffect.GainMin);
 				float max_plus_start = ParamEqEffect.GainMax + abs_min_gain;
 
 				// Maps 0..1 linearly across GainMin..GainMax, the inverse of the getter.
@@ -253,11 +253,11 @@ namespace pelrerex.chat.sound {
 				m_format,
 				m_ms_buffer_size);
 			m_half_size = m_buffer_size / 2;
-			m_sixty_size = (int)(((float)m_buffer_size) * 0.6f);
+			m_sixty_size = (int)(m_buffer_size * 0.6f);
 
 			// The silence tail is a tenth of the buffer, 1600 bytes by default.
 			// GetSpaceLeftInBytes keeps this much back so the tail always fits after the audio.
-			m_silence_buffer = new byte[(int)(((float)m_buffer_size) * 0.1f)];
+			m_silence_buffer = new byte[(int)(m_buffer_size * 0.1f)];
 			for(int i=0;i<m_silence_buffer.Length;i++)
 			{
 				m_silence_buffer[i] = 0;

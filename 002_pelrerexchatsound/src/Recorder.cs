@@ -61,13 +61,12 @@ namespace pelrerex.chat.sound
         /// <summary>
         /// A voice activation modifier that allows for high sensitivity.
         /// </summary>
-        public const double
-            VoiceActivationModifierHigh = 2.0f;
+        public const double VoiceActivationModifierHigh = 2.0;
 
         /// <summary>
         /// The default voice activation modifier.
         /// </summary>
-        public const double VoiceActivationModifierDefault = 1.5f;
+        public const double VoiceActivationModifierDefault = 1.5;
         
         #endregion
 
@@ -952,10 +951,10 @@ namespace pelrerex.chat.sound
         /// The manual threshold starts at 1.0, the full-scale level, so nothing triggers until it
         /// is lowered or automatic mode sets it.
         /// </summary>
-        private double m_va_threshold = 1.0f;
+        private double m_va_threshold = 1.0;
         private double m_last_frame_high = 0;
 
-        private System.Diagnostics.Stopwatch m_va_start = new Stopwatch();
+        private Stopwatch m_va_start = new Stopwatch();
 
         // Thresholding
         private bool m_va_auto = true;

@@ -22,9 +22,9 @@ namespace pelrerex.chat.sound {
 			int bytes)
 		{
 			double bytes_per_second =
-				((double)format.SamplesPerSecond) * ((double)(format.BitsPerSample / 8));
+				(double)format.SamplesPerSecond * (format.BitsPerSample / 8);
 			int milliseconds =
-				(int)(((double)bytes) * 1000.0 / bytes_per_second);
+				(int)(bytes * 1000.0 / bytes_per_second);
 			return(milliseconds);
 		}
 
@@ -43,14 +43,14 @@ namespace pelrerex.chat.sound {
 			WaveFormat format,
 			int milliseconds)
 		{
-			return((int)((double)(format.SamplesPerSecond / 1000.0) * milliseconds));
+			return((int)(format.SamplesPerSecond / 1000.0 * milliseconds));
 		}
 
 		public static int GetFormatMillisecondsFromSamples(
 			WaveFormat format,
 			int samples)
 		{
-			return((int)(((double)samples) / (format.SamplesPerSecond / 1000.0)));
+			return((int)(samples / (format.SamplesPerSecond / 1000.0)));
 		}
 	}
 }
